@@ -341,7 +341,7 @@ internal sealed class MainForm : Form
         // Newest first, capped at 1000 rows; the full history stays in the store.
         Fill(_changesList, _changes.OrderByDescending(c => c.WhenUtc).Take(1000).Select(c => new[] { c.WhenUtc.ToString("yyyy-MM-dd HH:mm"), c.Kind.ToString(), c.DeviceName, c.Detail }));
 
-        var attention = _findings.Count(f => f.Severity > FindingSeverity.Info);
+        var attention = _findings.Count(f => f.Severity > Severity.Info);
         // Index 1 is "Needs attention" because of the build order above. Only findings above Info
         // are counted in the title.
         _tabs.TabPages[1].Text = attention > 0 ? $"Needs attention ({attention})" : "Needs attention";
@@ -349,7 +349,7 @@ internal sealed class MainForm : Form
             ? AppLicense.StatusText()
             : "Free edition: 50 devices per scan, nothing remembered (License tab for the free trial)";
         var scanned = _inventory.Devices.Count > 0
-            ? $"{_inventory.Devices.Count} devices, {_findings.Count(f => f.Severity > FindingSeverity.Info)} findings.   "
+            ? $"{_inventory.Devices.Count} devices, {_findings.Count(f => f.Severity > Severity.Info)} findings.   "
             : "No scan yet.   ";
         _status.Text = scanned + license;
         // The tray tooltip text has a length limit, so it is cut to 60 characters. Trim removes
@@ -538,7 +538,7 @@ internal sealed class MainForm : Form
             // The balloon is shown only for scheduled runs that found changes. Manual scans report
             // through the status bar alone.
             if (scheduled && outcome.Changes.Count > 0)
-                _tray.ShowBalloonTip(5000, "RosterScan", $"{outcome.Changes.Count} change(s) since the last scan; {outcome.Findings.Count(f => f.Severity > FindingSeverity.Info)} finding(s).", ToolTipIcon.Info);
+                _tray.ShowBalloonTip(5000, "RosterScan", $"{outcome.Changes.Count} change(s) since the last scan; {outcome.Findings.Count(f => f.Severity > Severity.Info)} finding(s).", ToolTipIcon.Info);
         }
         catch (OperationCanceledException)
         {
@@ -710,7 +710,7 @@ internal sealed class MainForm : Form
                 text.Links.Add(from, length, url);
             text.LinkClicked += (_, e) => OpenUrl(e.Link?.LinkData as string);
             row.Controls.Add(text);
-            if (notice.Kind == UpdateNoticeKind.New)
+            if (notice.Kind == UpdateNoticeKind.NewVersion)
             {
                 if (notice.ReleaseNotesUrl is not null) AddButton("Release notes", () => OpenUrl(notice.ReleaseNotesUrl));
                 AddButton("Skip this version", () => _updateModel.SkipVersion(notice));

@@ -10,5 +10,5 @@ public interface ISnmpClient
     /// <summary>
     /// The community string is passed through as given.
     /// </summary>
-    Task<SnmpInfo> QueryAsync(IPAddress address, string community, CancellationToken ct);
+    Task<SnmpInfo?> QueryAsync(IPAddress address, string community, CancellationToken ct);
 }

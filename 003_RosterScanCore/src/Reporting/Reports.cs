@@ -1,7 +1,7 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 using RosterScan.Core.Engine;
 using RosterScan.Core.Lifecycle;
 using RosterScan.Core.Model;
@@ -175,9 +175,9 @@ public static class Reports
             // The InvalidOperationException is swallowed only when a font resolver or fallback
             // resolver is already registered, since fonts can still be found through it; otherwise
             // it propagates and the flag stays false, so the next call tries again.
-            try { GlobalFontSettings.UseWindowsFontsUnderWindows = true; }
+            try { GlobalFontSettings.FontResolver ??= new PdfSharpCore.Utils.FontResolver(); }
             catch (InvalidOperationException ex)
-                when (GlobalFontSettings.FontResolver is not null || GlobalFontSettings.FallbackFontResolver is not null) { _ = ex; }
+                when (GlobalFontSettings.FontResolver is not null) { _ = ex; }
             _fontsConfigured = true;
         }
     }

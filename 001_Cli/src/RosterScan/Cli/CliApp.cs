@@ -135,14 +135,14 @@ public static class CliApp
             settings.WindowsUser = user;
             wmiPassword = FromEnv(o, "password-env") ?? throw new ArgumentException("--user needs --password-env <VARIABLE> (the password is never taken from the command line).");
         }
-        else if (settings.WindowsUser.Length > 0) wmiPassword = CredentialStore.TryGet("windows");
+        else if (settings.WindowsUser.Length > 0) wmiPassword = CredentialStore.TryGet("windows", out _);
 
         if (o.ContainsKey("snmp-env"))
         {
             settings.UseSnmp = true;
             snmpCommunity = FromEnv(o, "snmp-env");
         }
-        else if (settings.UseSnmp) snmpCommunity = CredentialStore.TryGet("snmp");
+        else if (settings.UseSnmp) snmpCommunity = CredentialStore.TryGet("snmp", out _);
 
         // This check runs after the overrides, so saved ranges count unless --range replaced them.
         if (settings.Ranges.Count == 0 && !settings.UseActiveDirectory)
@@ -180,7 +180,7 @@ public static class CliApp
             else { File.WriteAllBytes(pdf, Reports.BuildPdf(input)); output.WriteLine($"PDF report: {pdf}"); }
         }
         // Exit 1 on any critical finding, even after the reports were written.
-        return outcome.Findings.Any(f => f.Severity == Severity.Critical) ? 1 : 0;
+        return outcome.Findings.Any(f => f.Severity == Severity.High) ? 1 : 0;
     }
 
     private static int List(string[] args, TextWriter output, ScanService service)
@@ -208,7 +208,7 @@ public static class CliApp
         var list = FindingsEngine.Build(service.Store.LoadInventory().Devices, service.Catalog, SettingsStore.Load(), DateTime.UtcNow);
         foreach (var f in list) output.WriteLine($"[{f.Severity,-6}] {f.DeviceName}: {f.Title}. {f.Detail}");
         if (list.Count == 0) output.WriteLine("Nothing found.");
-        return list.Any(f => f.Severity == Severity.Critical) ? 1 : 0;
+        return list.Any(f => f.Severity == Severity.High) ? 1 : 0;
     }
 
     private static async Task<int> LicenseAsync(string[] args, TextWriter output, TextWriter error)
