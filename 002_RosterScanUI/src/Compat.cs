@@ -8,7 +8,6 @@ internal static class TextBoxCompat
     {
         public string PlaceholderText
         {
-            get => t.Controls.OfType<Label>().FirstOrDefault()?.Text ?? "";
             set
             {
                 var hint = new Label { Text = value, AutoSize = true, Location = new Point(1, 1), ForeColor = SystemColors.GrayText, BackColor = SystemColors.Window, Cursor = Cursors.IBeam };

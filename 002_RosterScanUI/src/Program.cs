@@ -43,6 +43,12 @@ internal static class Program
             AppLicense.Initialize();
             Application.Run(new MainForm());
         }
+        catch (Exception ex)
+        {
+            // Under Mono an exception in a timer tick leaves Application.Run instead of reaching
+            // ThreadException, and the finally below would close the log before it is written.
+            Log.Error(ex, "UI.Unhandled");
+        }
         finally
         {
             // The async sink buffers events; without this the last ones, such as a crash, are lost.

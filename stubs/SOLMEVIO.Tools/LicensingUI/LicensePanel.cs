@@ -8,7 +8,7 @@ namespace SOLMEVIO.Tools.LicensingUI;
 public sealed class LicensePanel : UserControl
 {
     private readonly AppLicenseCoreAdapter _adapter;
-    private readonly Label _status = Note(""), _answer = Note("");
+    private readonly Label _status, _answer = Note("");
     private readonly TextBox _email = new() { Width = 260 }, _key = new() { Width = 260 };
 
     public event EventHandler? LicenseChanged;
@@ -16,6 +16,7 @@ public sealed class LicensePanel : UserControl
     public LicensePanel(AppLicenseCoreAdapter adapter)
     {
         _adapter = adapter;
+        _status = Note(adapter.Core.StatusText());
         var trial = new Button { Text = "Start free trial", AutoSize = true };
         var activate = new Button { Text = "Activate", AutoSize = true };
         trial.Click += async (_, _) => await RunAsync(trial, p => _adapter.Core.StartTrialAsync(_email.Text.Trim(), p));
@@ -29,7 +30,6 @@ public sealed class LicensePanel : UserControl
             _answer, Note(adapter.Options.Disclosure)
         ]);
         Controls.Add(panel);
-        _status.Text = adapter.Core.StatusText();
     }
 
     private async Task RunAsync(Button button, Func<Action<string>, Task<(bool Ok, string Message)>> call)

@@ -1,3 +1,7 @@
+// Stand-in for the maker's AutoTicket error-report client. The real one sends each error to
+// SOLMEVIO's AutoTicket service; here the service is an outbox folder (AUTOTICKET_OUTBOX, else
+// <temp>/AutoTicket-outbox) that gets one JSON file per event, masked as the real report is.
+
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -6,9 +10,6 @@ using Serilog.Events;
 
 namespace SOLMEVIO.Tools.AutoTicket;
 
-// Stand-in for the maker's AutoTicket error-report client. The real one sends each error to
-// SOLMEVIO's AutoTicket service; here the service is an outbox folder (AUTOTICKET_OUTBOX, else
-// <temp>/AutoTicket-outbox) that gets one JSON file per event, masked as the real report is.
 public sealed class AutoTicketSink(string product, string version) : ILogEventSink
 {
     private static readonly (Regex Pattern, string With)[] Masks =

@@ -1,10 +1,11 @@
+// Stand-in for the maker's licensing client. Its licensing server is a stand-in too, and it
+// refuses every trial and activation, so this build always runs as the free edition: nothing
+// stored, set or dated makes it paid, and the license file is never written.
+
 using System.Text.RegularExpressions;
 
 namespace SOLMEVIO.Tools.Licensing;
 
-// Stand-in for the maker's licensing client. Its licensing server is a stand-in too, and it
-// refuses every trial and activation, so this build always runs as the free edition: nothing
-// stored, set or dated makes it paid, and the license file is never written.
 public sealed class AppLicenseCore(string product, string version, string licenseFile)
 {
     private static readonly Regex Email = new(@"^[^@\s]+@[^@\s]+\.[^@\s]+$");
