@@ -1,6 +1,5 @@
 using Serilog;
 using RosterScan.Core.Config;
-using RosterScan.Core.Licensing;
 using RosterScan.Core.Logging;
 
 namespace RosterScan.UI;
@@ -39,8 +38,6 @@ internal static class Program
         try
         {
             Application.EnableVisualStyles();
-            // The license must be initialized before MainForm reads the edition.
-            AppLicense.Initialize();
             Application.Run(new MainForm());
         }
         catch (Exception ex)
