@@ -726,9 +726,9 @@ internal sealed class MainForm : Form
                         add.Enabled = false;
                         var (ok, message) = await _updateModel.AddToRatchetAsync();
                         SetStatus(message);
-                        // On success the row goes away. On failure the button is re-enabled so the
-                        // user can retry.
-                        if (ok) row.Dispose(); else add.Enabled = true;
+                        // On success the row goes away, and the bar with its last row. On failure the
+                        // button is re-enabled so the user can retry.
+                        if (ok) { row.Dispose(); _updates.Visible = _updates.Controls.Count > 0; } else add.Enabled = true;
                     };
                     row.Controls.Add(add);
                 }

@@ -148,7 +148,7 @@ public sealed class ManagementObjectSearcher(ManagementScope scope, ObjectQuery 
     public void Dispose() { }
 }
 
-/// <summary>Only StdRegProv (EnumKey, GetStringValue, EnumValues) on HKLM, read from the host's "registry".</summary>
+/// <summary>Only StdRegProv (EnumKey, GetStringValue, GetDWORDValue, EnumValues) on HKLM, read from the host's "registry".</summary>
 public sealed class ManagementClass(ManagementScope scope, ManagementPath path, object options) : IDisposable
 {
     public ManagementBaseObject GetMethodParameters(string methodName) => new();
@@ -176,9 +176,13 @@ public sealed class ManagementClass(ManagementScope scope, ManagementPath path, 
                 result["sNames"] = exists && values.Count > 0 ? values.Select(v => v.Name).ToArray() : null;
                 break;
             case "GetStringValue":
-                var value = values.FirstOrDefault(v => v.Name.Equals((string)inParameters["sValueName"], StringComparison.OrdinalIgnoreCase));
-                if (exists && value.Value.ValueKind == JsonValueKind.Undefined) result["ReturnValue"] = 1u;
-                result["sValue"] = exists && value.Value.ValueKind != JsonValueKind.Undefined ? value.Value.ToString() : null;
+            case "GetDWORDValue":
+                // A JSON string is a REG_SZ value, a number a REG_DWORD; reading the other type is a type mismatch.
+                var dword = methodName == "GetDWORDValue";
+                var value = values.FirstOrDefault(v => v.Name.Equals((string)inParameters["sValueName"], StringComparison.OrdinalIgnoreCase)).Value;
+                if (exists && value.ValueKind == JsonValueKind.Undefined) result["ReturnValue"] = 1u;
+                else if (exists && (value.ValueKind == JsonValueKind.Number) != dword) result["ReturnValue"] = 0x80041005u;
+                result[dword ? "uValue" : "sValue"] = (uint)result["ReturnValue"] != 0 ? null : dword ? value.GetUInt32() : value.GetString();
                 break;
             default:
                 throw new ManagementException(ManagementStatus.InvalidMethod);

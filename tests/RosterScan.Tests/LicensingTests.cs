@@ -11,14 +11,17 @@ namespace RosterScan.Tests;
 
 public sealed class ScanSavingTests : IDisposable
 {
-    // Answers ping for the listed loopback addresses only; no ports, so no WMI, SNMP or AD is asked.
-    private sealed class LoopbackProbe : IHostProbe
+    // Answers ping for the listed loopback addresses only; no ports, so no WMI or SNMP is asked.
+    private sealed class LoopbackProbe : IHostProbe, IDirectoryReader
     {
         public HashSet<string> Awake { get; } = [];
+        public Dictionary<string, string> Accounts { get; } = [];
+        public Task<IReadOnlyList<DirectoryComputer>> ListComputersAsync(string domain, CancellationToken ct)
+            => Task.FromResult<IReadOnlyList<DirectoryComputer>>(Accounts.Keys.Select(n => new DirectoryComputer(n, "Windows 11 Pro", null)).ToList());
         public Task<bool> PingAsync(IPAddress a, CancellationToken ct) => Task.FromResult(Awake.Contains(a.ToString()));
         public Task<string?> ReverseDnsAsync(IPAddress a, CancellationToken ct) => Task.FromResult<string?>(null);
         public Task<IReadOnlyList<int>> OpenPortsAsync(IPAddress a, IReadOnlyList<int> ports, CancellationToken ct) => Task.FromResult<IReadOnlyList<int>>([]);
-        public Task<IPAddress?> ResolveAsync(string host, CancellationToken ct) => Task.FromResult<IPAddress?>(null);
+        public Task<IPAddress?> ResolveAsync(string host, CancellationToken ct) => Task.FromResult(Accounts[host] is "" ? null : IPAddress.Parse(Accounts[host]));
     }
 
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rs-scan-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -30,7 +33,7 @@ public sealed class ScanSavingTests : IDisposable
     public ScanSavingTests()
     {
         _store = new InventoryStore(Path.Combine(_dir, "inventory.json"), Path.Combine(_dir, "history.json"));
-        _service = new ScanService(new Scanner(_probe, null!, null!, null!), _store, LifecycleCatalog.BuiltIn);
+        _service = new ScanService(new Scanner(_probe, null!, null!, _probe), _store, LifecycleCatalog.BuiltIn);
     }
 
     public void Dispose() => Directory.Delete(_dir, true);
@@ -53,6 +56,20 @@ public sealed class ScanSavingTests : IDisposable
         Assert.Equal(3, _store.LoadInventory().Devices.Count);
         Assert.Equal([(ChangeKind.New, "127.0.0.4"), (ChangeKind.Gone, "127.0.0.3")],
             _store.LoadHistory().Select(c => (c.Kind, c.DeviceName)));
+    }
+
+    [Fact]
+    public async Task Directory_accounts_that_answer_nothing_are_kept_offline()
+    {
+        _probe.Awake.Add("127.0.0.2");
+        // Powered off inside and outside the range, and resolving nowhere.
+        _probe.Accounts.Add("PC-OFF", "127.0.0.3");
+        _probe.Accounts.Add("PC-AWAY", "127.0.0.9");
+        _probe.Accounts.Add("PC-GONE", "");
+        (_settings.UseActiveDirectory, _settings.Domain) = (true, "corp");
+        var outcome = await Run(null);
+        Assert.Equal(["127.0.0.2", "PC-AWAY", "PC-GONE", "PC-OFF"], outcome.Inventory.Devices.Select(d => d.DisplayName).OrderBy(n => n));
+        Assert.Equal(3, outcome.Inventory.Devices.Count(d => d.InActiveDirectory && !d.Online));
     }
 
     [Fact]

@@ -18,7 +18,7 @@ public sealed class WmiInventoryTests : IDisposable
           "registry": {
             "{U}\\b": { "DisplayName": "Beta", "DisplayVersion": "2.0" },
             "{U}\\a": { "DisplayName": "Alpha", "DisplayVersion": "1.0" },
-            "{U}\\sys": { "DisplayName": "Runtime", "SystemComponent": "1" },
+            "{U}\\sys": { "DisplayName": "Runtime", "SystemComponent": 1 },
             "{U}\\kb": { "DisplayName": "Update for Beta", "ParentKeyName": "b" },
             "SOFTWARE\\WOW6432Node\\{W}\\a": { "DisplayName": "Alpha", "DisplayVersion": "1.0" },
             "SOFTWARE\\WOW6432Node\\{W}\\a2": { "DisplayName": "Alpha", "DisplayVersion": "1.1" },

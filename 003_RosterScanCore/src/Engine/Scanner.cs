@@ -45,6 +45,8 @@ public sealed class Scanner
 
         var adOnly = new List<Device>();
         var adByName = new Dictionary<string, DirectoryComputer>();
+        // Accounts that resolved, by address: listed as Active Directory only if the address answers nothing.
+        var adResolved = new List<(string Ip, Device Account)>();
 
         if (s.UseActiveDirectory)
         {
@@ -66,12 +68,13 @@ public sealed class Scanner
                     // An address already taken from a range keeps its null hint, so the account
                     // name is not used for it. Accounts that resolve to no address are listed as
                     // Active Directory only.
-                    if (ip is not null) { if (seen.Add(ip.ToString())) targets.Add((ip, c.Name)); }
-                    else adOnly.Add(new Device
+                    var account = new Device
                     {
                         Name = c.Name, Os = c.Os, InActiveDirectory = true,
                         AdLastLogonUtc = c.LastLogonUtc, Sources = "AD"
-                    });
+                    };
+                    if (ip is not null) { if (seen.Add(ip.ToString())) targets.Add((ip, c.Name)); adResolved.Add((ip.ToString(), account)); }
+                    else adOnly.Add(account);
                 }
                 result.Notes.Add($"Active Directory: {computers.Count} computer account(s).");
             }
@@ -112,6 +115,8 @@ public sealed class Scanner
             .Select(d => d!)
             .OrderBy(d => IpRange.TryIp(d.Ip, out var u) ? u : 0)
             .ToList();
+        // A powered-off computer still has its account.
+        adOnly.AddRange(adResolved.Where(a => !alive.Any(d => d.Ip == a.Ip)).Select(a => a.Account));
 
         // The limit covers both lists, and answering devices come first. With a limit of 50, 40
         // answering and 30 account-only devices, all 40 stay plus 10 accounts. With 60 answering,

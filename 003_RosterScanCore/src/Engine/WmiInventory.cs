@@ -212,6 +212,17 @@ public sealed class WmiInventory : IWindowsInventory
         return (uint)r["ReturnValue"] == 0 ? ((string?)r["sValue"] ?? "").Trim() : "";
     }
 
+    private static uint GetDword(ManagementClass reg, string path, string value)
+    {
+        var p = reg.GetMethodParameters("GetDWORDValue");
+        p["hDefKey"] = HklmKey;
+        p["sSubKeyName"] = path;
+        p["sValueName"] = value;
+        var r = reg.InvokeMethod("GetDWORDValue", p, null);
+        // A missing or unreadable value comes back as 0.
+        return (uint)r["ReturnValue"] == 0 ? (uint)r["uValue"] : 0;
+    }
+
     private static void ReadSoftware(ManagementClass reg, string root, List<SoftwareItem> into, CancellationToken ct)
     {
         foreach (var key in EnumKeys(reg, root))
@@ -224,7 +235,7 @@ public sealed class WmiInventory : IWindowsInventory
             // Hotfixes and system components are noise in an inventory, and the
             // uninstall entry for a child component has a parent. Neither belongs
             // on a document a company will receive.
-            if (GetString(reg, path, "SystemComponent") == "1") continue;
+            if (GetDword(reg, path, "SystemComponent") == 1) continue;
             if (GetString(reg, path, "ParentKeyName").Length > 0) continue;
             into.Add(new SoftwareItem
             {
