@@ -116,7 +116,8 @@ public sealed class Scanner
             .OrderBy(d => IpRange.TryIp(d.Ip, out var u) ? u : 0)
             .ToList();
         // A powered-off computer still has its account.
-        adOnly.AddRange(adResolved.Where(a => !alive.Any(d => d.Ip == a.Ip)).Select(a => a.Account));
+        var answered = new HashSet<string>(alive.Select(d => d.Ip));
+        adOnly.AddRange(adResolved.Where(a => !answered.Contains(a.Ip)).Select(a => a.Account));
 
         // The limit covers both lists, and answering devices come first. With a limit of 50, 40
         // answering and 30 account-only devices, all 40 stay plus 10 accounts. With 60 answering,
