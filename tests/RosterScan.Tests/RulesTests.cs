@@ -60,8 +60,8 @@ public class RulesTests
         Assert.Equal(DeviceKind.Server, Classifier.Classify(new WindowsDetail { ProductType = 3 }, null, [9100]));
         Assert.Equal(DeviceKind.Computer, Classifier.Classify(new WindowsDetail { ProductType = 1 }, null, []));
         // A failed WMI read does not decide.
-        Assert.Equal(DeviceKind.Printer, Classifier.Classify(new WindowsDetail { Error = "x" }, new SnmpInfoLike("HP LaserJet", ""), []));
-        Assert.Equal(DeviceKind.NetworkDevice, Classifier.Classify(null, new SnmpInfoLike("Cisco IOS", "sw1"), [22]));
+        Assert.Equal(DeviceKind.Printer, Classifier.Classify(new WindowsDetail { Error = "x" }, new SnmpInfo("HP LaserJet", ""), []));
+        Assert.Equal(DeviceKind.NetworkDevice, Classifier.Classify(null, new SnmpInfo("Cisco IOS", "sw1"), [22]));
         Assert.Equal(DeviceKind.Computer, Classifier.Classify(null, null, [445]));
         Assert.Equal(DeviceKind.Printer, Classifier.Classify(null, null, [631]));
         Assert.Equal(DeviceKind.Other, Classifier.Classify(null, null, [80]));

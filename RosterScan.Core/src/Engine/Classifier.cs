@@ -1,10 +1,8 @@
 using System.Net;
 using RosterScan.Core.Model;
+using RosterScan.Core.Net;
 
 namespace RosterScan.Core.Engine;
-
-/// <summary>What SNMP said of a device, as the classifier needs it.</summary>
-public sealed record SnmpInfoLike(string Description, string Name);
 
 /// <summary>
 /// Decides what kind of device a scan found and the key the inventory knows it by.
@@ -43,7 +41,7 @@ public static class Classifier
     /// <summary>
     /// WMI decides first, then SNMP, then the open ports.
     /// </summary>
-    public static DeviceKind Classify(WindowsDetail? wmi, SnmpInfoLike? snmp, IReadOnlyCollection<int> ports)
+    public static DeviceKind Classify(WindowsDetail? wmi, SnmpInfo? snmp, IReadOnlyCollection<int> ports)
     {
         if (wmi is not null && wmi.Error.Length == 0)
             // ProductType 1 is a workstation; 2 (domain controller) and 3 are servers.

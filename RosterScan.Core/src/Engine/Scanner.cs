@@ -253,7 +253,7 @@ public sealed class Scanner
             }
         }
 
-        d.Kind = Classifier.Classify(wmi, snmp is null ? null : new SnmpInfoLike(snmp.Description, snmp.Name), d.OpenPorts);
+        d.Kind = Classifier.Classify(wmi, snmp, d.OpenPorts);
         // The key is computed last so it sees the final name and details.
         d.Key = Classifier.KeyFor(d);
     }
