@@ -32,7 +32,7 @@ catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 try
 {
     // Exit codes: 0 means done, 1 means a critical finding, 2 means a usage error or a failure.
-    return await RosterScan.Cli.CliApp.RunAsync(args, Console.Out, Console.Error);
+    return await CliApp.RunAsync(args, Console.Out, Console.Error);
 }
 catch (Exception ex)
 {

@@ -246,7 +246,7 @@ internal sealed class MainForm : Form
     {
         var tab = new TabPage("License");
         _licensePanel = new SOLMEVIO.Tools.LicensingUI.LicensePanel(
-            new SOLMEVIO.Tools.LicensingUI.AppLicenseCoreAdapter(RosterScan.Core.Licensing.AppLicense.Core,
+            new SOLMEVIO.Tools.LicensingUI.AppLicenseCoreAdapter(AppLicense.Core,
                 new SOLMEVIO.Tools.LicensingUI.LicenseScreenOptions
                 {
                     MachineNote = "A license covers one site: the RosterScan installation that scans your network. It is bound to the first computer that activates it.",

@@ -176,8 +176,8 @@ public static class Reports
             // resolver is already registered, since fonts can still be found through it; otherwise
             // it propagates and the flag stays false, so the next call tries again.
             try { GlobalFontSettings.FontResolver ??= new PdfSharpCore.Utils.FontResolver(); }
-            catch (InvalidOperationException ex)
-                when (GlobalFontSettings.FontResolver is not null) { _ = ex; }
+            catch (InvalidOperationException)
+                when (GlobalFontSettings.FontResolver is not null) { }
             _fontsConfigured = true;
         }
     }
