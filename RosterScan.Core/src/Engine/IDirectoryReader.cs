@@ -1,7 +1,7 @@
 namespace RosterScan.Core.Engine;
 
 /// <summary>
-/// Implemented outside these files. Results depend on what the directory stores.
+/// Results depend on what the directory stores.
 /// </summary>
 public interface IDirectoryReader
 {
